@@ -34,7 +34,7 @@ public sealed class AssetImporter
         {
             Name=Path.GetFileNameWithoutExtension(sourceFile), RelativePath=relative, MediaType=type.mime, Sha256=hash, ByteLength=info.Length,
             PolygonCount=model.PolygonCount, AnimationClips=model.AnimationClips, Licence=licence ?? "User supplied", Attribution=attribution ?? "",
-            Trust=extension is ".gltf" or ".svg" ? TrustLevel.Verifiable : TrustLevel.UserProvided,
+            Trust=extension is ".gltf" or ".svg" ? TrustLevel.Trusted : TrustLevel.ReviewRequired,
         };
     }
 

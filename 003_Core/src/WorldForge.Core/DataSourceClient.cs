@@ -33,9 +33,10 @@ public sealed class DataSourceClient
     public async Task<DataPreviewResult> PreviewAsync(string projectRoot, DataSourceDefinition source, int page = 1, bool captureSnapshot = false, CancellationToken cancellationToken = default)
     {
         string text;
-        if (!string.IsNullOrWhiteSpace(source.OfflineSnapshotPath))
+        bool fromSnapshot = !string.IsNullOrWhiteSpace(source.OfflineSnapshotRelativePath), fromFile = !fromSnapshot && source.Kind == DataSourceKind.StaticJson;
+        if (fromSnapshot || fromFile)
         {
-            string full = SafePaths.ResolveUnderRoot(projectRoot, source.OfflineSnapshotPath);
+            string full = SafePaths.ResolveWithin(projectRoot, fromSnapshot ? source.OfflineSnapshotRelativePath : source.StaticJsonRelativePath);
             text = await ReadBoundedAsync(full, cancellationToken);
         }
         else
@@ -47,9 +48,9 @@ public sealed class DataSourceClient
             if (response.Content.Headers.ContentLength is > MaxBytes) { throw new InvalidDataException("Data response is too large."); }
             using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken); text=await new StreamReader(new BoundedReadStream(stream, MaxBytes + 1)).ReadToEndAsync(cancellationToken);
         }
-        JsonNode? node = JsonNode.Parse(text); JsonArray records = ResolvePath(node, source.RecordsPath) is JsonArray array ? array : node is JsonArray root ? root : new JsonArray(node is null ? null : node.DeepClone());
-        if (captureSnapshot) { string snap=SafePaths.ResolveUnderRoot(projectRoot,Path.Combine("data-cache",source.Id+".snapshot.json")); Directory.CreateDirectory(Path.GetDirectoryName(snap)!); await File.WriteAllTextAsync(snap,records.ToJsonString(),cancellationToken);}
-        return new() { Payload = node!.DeepClone(), Records = records, Source = source.Endpoint, FromOfflineSnapshot = !string.IsNullOrWhiteSpace(source.OfflineSnapshotPath) };
+        JsonNode? node = JsonNode.Parse(text); JsonArray records = ResolvePath(node, source.RecordsJsonPath) is JsonArray array ? array : node is JsonArray root ? root : new JsonArray(node is null ? null : node.DeepClone());
+        if (captureSnapshot) { string relative="data-cache/"+source.Id+".snapshot.json"; string snap=SafePaths.ResolveWithin(projectRoot,relative); Directory.CreateDirectory(Path.GetDirectoryName(snap)!); await File.WriteAllTextAsync(snap,records.ToJsonString(),cancellationToken); source.OfflineSnapshotRelativePath=relative;}
+        return new() { Payload = node!.DeepClone(), Records = records, Source = fromFile ? source.StaticJsonRelativePath : source.Endpoint, FromOfflineSnapshot = fromSnapshot };
     }
 
     public static Uri BuildUri(DataSourceDefinition source, int page)
@@ -70,7 +71,7 @@ public sealed class DataSourceClient
         {
             string name = part; int? index=null;const char OB='[';
             if(part.IndexOf(OB)is >=0 and var bracket&&part.EndsWith(']')&&int.TryParse(part[(bracket+1)..^1],out int i)){name=part[..bracket];index=i;}
-            if(name.Length>0)node=node?[name];if(index is not null)node=node is JsonArray array&&index>=0&&index<array.Count?array[index.Value]:null;if(node is null)return null;
+            if(name.Length>0)node=(node as JsonObject)?[name];if(index is not null)node=node is JsonArray array&&index>=0&&index<array.Count?array[index.Value]:null;if(node is null)return null;
         }
         return node;
     }

@@ -120,7 +120,7 @@ public sealed class WorldEnvironment
     public double Gravity { get; set; } = 9.81;
 }
 
-public sealed class EntityDocument
+public sealed record EntityDocument
 {
     public string Id { get; set; } = Ids.New("entity");
     public string Name { get; set; } = "Entity";

@@ -425,7 +425,7 @@ public sealed class ProjectValidator
     {
      if(!nodeIds.Contains(edge.TargetNodeId))Add("Error","QUEST_EDGE_TARGET","Quest transition from "+node.Name+" references a missing node.",edge.Id);
      if(edge.TargetNodeId==node.Id)Add("Warning","QUEST_SELF_EDGE","Quest node "+node.Name+" transitions to itself.",edge.Id);
-     if((edge.Condition==QuestConditionKind.PlayerHasItem||edge.Condition==QuestConditionKind.PlayerMissingItem)&&string.IsNullOrWhiteSpace(edge.ConditionKey))
+     if((edge.Condition==QuestConditionKind.HasItem||edge.Condition==QuestConditionKind.LacksItem)&&string.IsNullOrWhiteSpace(edge.ConditionKey))
       Add("Error","QUEST_EDGE_ITEM","Conditional transition from "+node.Name+" requires an item ID.",edge.Id);
      if(edge.Condition==QuestConditionKind.QuestState&&(string.IsNullOrWhiteSpace(edge.ConditionKey)||edge.ConditionValue is not("available"or"active"or"complete"or"failed")))
       Add("Error","QUEST_EDGE_STATE","Quest-state transition from "+node.Name+" is incomplete.",edge.Id);
