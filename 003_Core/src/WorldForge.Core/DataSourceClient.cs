@@ -75,7 +75,7 @@ public sealed class DataSourceClient
         }
         return node;
     }
-    private static void ValidatePublicUri(Uri uri) { if (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && (uri.IsLoopback || uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase))) { return; } throw new InvalidDataException("Runtime data endpoints must use HTTPS; HTTP is allowed only for local testing."); }
+    internal static void ValidatePublicUri(Uri uri) { if (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && (uri.IsLoopback || uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase))) { return; } throw new InvalidDataException("Runtime data endpoints must use HTTPS; HTTP is allowed only for local testing."); }
 
     private static Dictionary<string,string> ParseQuery(string query)=>query.TrimStart('?').Split('&',StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Split('=',2)).ToDictionary(x=>Uri.UnescapeDataString(x[0]),x=>x.Length>1?Uri.UnescapeDataString(x[1]):"",StringComparer.OrdinalIgnoreCase);
     private static async Task<string> ReadBoundedAsync(string path, CancellationToken token) { FileInfo info = new(path); if (!info.Exists) { throw new FileNotFoundException("Data source file was not found.", path); } if (info.Length > MaxBytes) { throw new InvalidDataException("Data file exceeds the 8 MB preview limit."); } return await File.ReadAllTextAsync(path, token); }
