@@ -137,7 +137,7 @@ public static class CliApplication
     {
         if (!o.ContainsKey("yes")) throw new InvalidOperationException("Connector rollback changes the remote deployment and requires --yes.");
         var profile = await Profile(o, ct);
-        if (profile.Kind != PublishKind.WordPress) throw new InvalidOperationException("The selected profile is not a WordPress Connector profile.");
+        if (profile.Kind != PublishKind.WordPressConnector) throw new InvalidOperationException("The selected profile is not a WordPress Connector profile.");
         return await new WebsitePublisher(new WindowsCredentialStore()).RollbackWordPressAsync(profile, ct);
     }
 
@@ -190,7 +190,7 @@ public static class CliApplication
         if (capture && !o.ContainsKey("yes")) throw new InvalidOperationException("Capturing a snapshot changes the project and requires --yes.");
         var result = await new DataSourceClient().PreviewAsync(root, source, int.TryParse(One(o, "page"), out var p) ? p : 1, capture, ct);
         if (capture) await store.SaveAsync(root, project, false, ct);
-        return new { success = true, source = source.Name, result.Records.Count, result.FromOfflineSnapshot, result.Source, snapshot = source.OfflineSnapshotRelativePath, preview = result.Payload };
+        return new { success = true, source = source.Name, result.Records.Count, result.FromOfflineSnapshot, origin = result.Source, snapshot = source.OfflineSnapshotRelativePath, preview = result.Payload };
     }
 
     private static async Task<object> Optimize(Dictionary<string, List<string>> o, CancellationToken ct)
