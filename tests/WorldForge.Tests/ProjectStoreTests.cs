@@ -76,3 +76,26 @@ public sealed class ProjectStoreTests
         Assert.Contains("newer", error.Message);
     }
 }
+
+public sealed class ProjectHistoryTests
+{
+    [Fact]
+    public void UndoAndRedoRestoreTheRecordedSnapshots()
+    {
+        var history = new ProjectHistory();
+        var project = ProjectTemplates.Create("History", "Portfolio");
+        Assert.Null(history.Undo(project));
+        history.Record(project, "Rename");
+        project.Name = "Renamed";
+
+        var undone = history.Undo(project)!.Value;
+        Assert.Equal(("History", "Rename"), (undone.Project.Name, undone.Label));
+        Assert.Null(history.Undo(undone.Project));
+        var redone = history.Redo(undone.Project)!.Value;
+        Assert.Equal("Renamed", redone.Project.Name);
+
+        history.Record(redone.Project, "Another edit");
+        Assert.Null(history.Redo(redone.Project));
+        Assert.Null(history.Undo(ProjectTemplates.Create("Other", "Portfolio")));
+    }
+}

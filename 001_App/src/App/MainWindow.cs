@@ -354,7 +354,7 @@ public partial class MainWindow : Window
             Field("Creator", AiCreator),
             Field("Licence", AiLicence),
             Field("Source URL", AiSourceUrl),
-            Bar(Command("Accept", AcceptAi_Click), Command("Reject", RejectAi_Click)));
+            Bar(Command("Accept", AiApprove_Click), Command("Reject", RejectAi_Click)));
 
         var publishTab = Stack(
             Bar(Command("Preview", Preview_Click), Command("Build", Build_Click), Command("Package", Package_Click)),

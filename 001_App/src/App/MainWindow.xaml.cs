@@ -13,9 +13,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Editing;
-using ICSharpCode.AvalonEdit.Folding;
-using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using WorldForge.Core;
@@ -83,7 +80,7 @@ public partial class MainWindow : Window
     private void NewScript_Click(object s, RoutedEventArgs e)
     {
         if (project == null) return; Record("Add script");
-        var script = new ScriptRecord { Name = $"behavior-{project.Scripts.Count + 1}.js", RelativePath = $"scripts/extensions/behavior-{project.Scripts.Count + 1}.js", Ownership = ScriptOwnership.Extension };
+        var script = new ScriptRecord { Name = $"behavior-{project.Scripts.Count + 1}.js", RelativePath = $"scripts/extensions/behavior-{project.Scripts.Count + 1}.js", Ownership = ScriptOwnership.UserExtension };
         project.Scripts.Add(script); RefreshCodeDocuments();
         CodeDocumentCombo.SelectedItem = ((IEnumerable<CodeDocument>)CodeDocumentCombo.ItemsSource).First(x => x.Key == "script:" + script.Id);
         Changed(false);

@@ -31,6 +31,7 @@ public partial class MainWindow : Window
         ApplyControlTooltips();
         ComponentType.ItemsSource = ComponentTypes.All;
         ComponentType.SelectedIndex = 0;
+        FillChoices();
         QuestNodeKindCombo.ItemsSource = Enum.GetValues<QuestNodeKind>();
         QuestTransitionCondition.ItemsSource = Enum.GetValues<QuestConditionKind>();
         ai.JobChanged += (_, record) => Dispatcher.Invoke(() =>
@@ -191,7 +192,7 @@ public partial class MainWindow : Window
     private void RefreshWorld()
     {
         if (world is null) return; EntityList.ItemsSource = null; EntityList.ItemsSource = FilteredEntities(); BackgroundColor.Text = world.Environment.BackgroundColor; FogDensity.Text = world.Environment.FogDensity.ToString(CultureInfo.InvariantCulture);
-        PortalList.ItemsSource = world.Entities.SelectMany(e => e.Components.Where(c => c.Type == "Portal").Select(c => (string)(c.Properties["targetWorldId"]?.ToString() ?? "")));
+        PortalList.ItemsSource = world.Entities.SelectMany(e => e.Components.Where(c => c.Type == "Portal").Select(c => (string)(c.Properties["destinationWorldId"]?.ToString() ?? "")));
         DrawWorldGraph();
         CameraBookmarkCombo.ItemsSource = null; CameraBookmarkCombo.ItemsSource = world.CameraBookmarks; CameraBookmarkCombo.SelectedIndex = world.CameraBookmarks.Count > 0 ? 0 : -1;
         entity = null; LoadInspector(); RefreshCodeDocuments();

@@ -1,7 +1,3 @@
-using AvalonEdit = ICSharpCode.AvalonEdit;
-using AvalonEditDoc = ICSharpCode.AvalonEdit.Document;
-using AvalonEditHi = ICSharpCode.AvalonEdit.Highlighting;
-using AvalonEditHiXshd = ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using System.ComponentModel;
@@ -185,7 +181,7 @@ public partial class MainWindow : Window
     {
         var edge = selectedQuestTransition;
         QuestTransitionTarget.SelectedItem = selectedQuest?.Nodes.FirstOrDefault(x => x.Id == edge?.TargetNodeId);
-        QuestTransitionLabel.Text = edge?.Label ?? "Continue"; QuestTransitionCondition.SelectedItem = edge?.Condition ?? QuestConditionKind.None;
+        QuestTransitionLabel.Text = edge?.Label ?? "Continue"; QuestTransitionCondition.SelectedItem = edge?.Condition ?? QuestConditionKind.Always;
         QuestConditionKey.Text = edge?.ConditionKey ?? ""; QuestConditionValue.Text = edge?.ConditionValue ?? "";
         QuestConditionQuantity.Text = (edge?.RequiredQuantity ?? 1).ToString(CultureInfo.InvariantCulture);
     }
@@ -193,7 +189,7 @@ public partial class MainWindow : Window
     {
         if (project is null) return;
         Record("Add quest graph");
-        var start = new QuestNode { Name = "Quest start", Kind = QuestNodeKind.Idle, Description = "Introduce the quest.", GraphX = 40, GraphY = 80 };
+        var start = new QuestNode { Name = "Quest start", Kind = QuestNodeKind.Start, Description = "Introduce the quest.", GraphX = 40, GraphY = 80 };
         var complete = new QuestNode { Name = "Quest complete", Kind = QuestNodeKind.Complete, Description = "The quest is complete.", GraphX = 300, GraphY = 80 };
         start.Transitions.Add(new QuestTransition { TargetNodeId = complete.Id, Label = "Complete" });
         var graph = new QuestGraph { Name = $"Quest {project.QuestGraphs.Count + 1}", StartNodeId = start.Id, Nodes = [start, complete] };
@@ -220,14 +216,14 @@ public partial class MainWindow : Window
         var index = selectedQuest.Nodes.Count;
         var node = new QuestNode { Name = $"Objective {index + 1}", GraphX = 60 + index % 4 * 220, GraphY = 45 + index / 4 * 120, WorldId = world?.Id ?? "" };
         selectedQuest.Nodes.Add(node);
-        if (string.IsNullOrWhiteSpace(selectedQuest.StartNodeId)) { selectedQuest.StartNodeId = node.Id; node.Kind = QuestNodeKind.Idle; }
+        if (string.IsNullOrWhiteSpace(selectedQuest.StartNodeId)) { selectedQuest.StartNodeId = node.Id; node.Kind = QuestNodeKind.Start; }
         selectedQuestNode = node; RefreshQuestGraph(); QuestNodeList.SelectedItem = node; Changed(true);
     }
     private void SetQuestStart_Click(object sender, RoutedEventArgs e)
     {
         if (selectedQuest is null || selectedQuestNode is null) return;
         Record("Set quest start node"); selectedQuest.StartNodeId = selectedQuestNode.Id;
-        if (selectedQuestNode.Kind == QuestNodeKind.Failed) selectedQuestNode.Kind = QuestNodeKind.Idle;
+        if (selectedQuestNode.Kind == QuestNodeKind.Fail) selectedQuestNode.Kind = QuestNodeKind.Start;
         Changed(true); RefreshQuestGraph();
     }
     private void RemoveQuestNode_Click(object sender, RoutedEventArgs e)

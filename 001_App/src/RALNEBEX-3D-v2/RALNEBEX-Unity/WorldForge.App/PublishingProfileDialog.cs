@@ -24,8 +24,8 @@ public sealed class PublishingProfileDialog : Window
     private static void Add(Panel p, string label, Control c) { p.Children.Add(DialogUi.Label(label)); p.Children.Add(c); }
     private void Save(object s, RoutedEventArgs e)
     {
-        Result.Name = name.Text.Trim(); Result.Kind = kind.SelectedItem is PublishKind k ? k : PublishKind.SiteFolder; Result.Destination = destination.Text.Trim(); Result.Host = host.Text.Trim(); Result.Port = int.TryParse(port.Text, out var parsed)?parsed:22; Result.UserName=user.Text.Trim(); Result.RemoteRoot=remote.Text.Trim().Replace('\\','/'); Result.CredentialKey=key.Text.Trim();
-        if (Result.Kind is PublishKind.Sftp or PublishKind.WordPressArchitect && string.IsNullOrWhiteSpace(Result.CredentialKey)) Result.CredentialKey="publish-"+SafePaths.SanitizeFileName(Result.Id);
+        Result.Name = name.Text.Trim(); Result.Kind = kind.SelectedItem is PublishKind k ? k : PublishKind.LocalFolder; Result.Destination = destination.Text.Trim(); Result.Host = host.Text.Trim(); Result.Port = int.TryParse(port.Text, out var parsed)?parsed:22; Result.UserName=user.Text.Trim(); Result.RemoteRoot=remote.Text.Trim().Replace('\\','/'); Result.CredentialKey=key.Text.Trim();
+        if (Result.Kind is PublishKind.Sftp or PublishKind.WordPressConnector && string.IsNullOrWhiteSpace(Result.CredentialKey)) Result.CredentialKey="publish-"+SafePaths.SanitizeFileName(Result.Id);
         DialogResult=true;
     }
 }

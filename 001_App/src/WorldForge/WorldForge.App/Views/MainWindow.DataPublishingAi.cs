@@ -109,9 +109,9 @@ public partial class MainWindow
             {
                 WorldForge.Core.QuestNodeKind.Objective => System.Windows.Media.Color.FromRgb(40, 215, 161),
                 WorldForge.Core.QuestNodeKind.Dialogue => System.Windows.Media.Color.FromRgb(125, 107, 255),
-                WorldForge.Core.QuestNodeKind.Gathering => System.Windows.Media.Color.FromRgb(49, 215, 229),
-                WorldForge.Core.QuestNodeKind.Confrontation => System.Windows.Media.Color.FromRgb(255, 94, 138),
-                WorldForge.Core.QuestNodeKind.Delivery => System.Windows.Media.Color.FromRgb(255, 181, 71),
+                WorldForge.Core.QuestNodeKind.Choice => System.Windows.Media.Color.FromRgb(49, 215, 229),
+                WorldForge.Core.QuestNodeKind.Fail => System.Windows.Media.Color.FromRgb(255, 94, 138),
+                WorldForge.Core.QuestNodeKind.Reward => System.Windows.Media.Color.FromRgb(255, 181, 71),
                 _ => System.Windows.Media.Color.FromRgb(38, 67, 101)
             };
             var text = new System.Windows.Controls.TextBlock
@@ -403,7 +403,7 @@ public partial class MainWindow
         {
             return;
         }
-        var dialog = new PublishingProfileDialog(new WorldForge.Core.PublishingProfile { Name = "New local destination", Kind = WorldForge.Core.PublishKind.LocalDirectory, Destination = WorldForge.Core.SafePaths.ResolveWithin(root!, "exports/published") })
+        var dialog = new PublishingProfileDialog(new WorldForge.Core.PublishingProfile { Name = "New local destination", Kind = WorldForge.Core.PublishKind.LocalFolder, Destination = WorldForge.Core.SafePaths.ResolveWithin(root!, "exports/published") })
         { Owner = this };
         if (dialog.ShowDialog() == true)
         {
