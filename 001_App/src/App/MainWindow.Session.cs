@@ -22,6 +22,9 @@ public partial class MainWindow
         AiProvider.ItemsSource = new[] { new ProceduralGeometryProvider().DisplayName, "External HTTP provider (Configure)" }; AiProvider.SelectedIndex = 0;
         AiCapability.ItemsSource = Enum.GetValues<AiCapability>(); AiCapability.SelectedIndex = 0;
         AiJobList.DisplayMemberPath = nameof(AiGenerationRecord.Prompt);
+        ComponentList.DisplayMemberPath = nameof(SceneComponent.Type);
+        QuestTransitionList.DisplayMemberPath = nameof(QuestTransition.Label);
+        foreach (var list in new ItemsControl[] { WorldList, EntityList, AssetList, PrefabList, BehaviorList, UiList, DataSourceList, DataBindingList, PublishProfile }) list.DisplayMemberPath = "Name";
     }
 
     private void Status(string text) => StatusText.Text = text;

@@ -131,6 +131,8 @@ public sealed record EntityDocument
     public List<SceneComponent> Components { get; set; } = [];
     public List<BehaviorDocument> Behaviors { get; set; } = [];
     public List<string> Tags { get; set; } = [];
+    public bool Equals(EntityDocument? other) => ReferenceEquals(this, other);
+    public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 }
 
 public sealed class Transform3
