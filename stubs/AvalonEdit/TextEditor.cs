@@ -28,7 +28,7 @@ namespace ICSharpCode.AvalonEdit
         public bool ShowLineNumbers { get => gutter.Visibility == Visibility.Visible; set => gutter.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
         public string Text { get => box.Text; set => box.Text = value; }
         public bool IsReadOnly { get => box.IsReadOnly; set => box.IsReadOnly = value; }
-        public int CaretOffset { get => box.CaretIndex; set => box.CaretIndex = value; }
+        public int CaretOffset { get => box.SelectionStart + box.SelectionLength; set => box.CaretIndex = value; }
 
         public void Select(int start, int length)
         {

@@ -15,8 +15,6 @@ public sealed class App : Application
         app.Resources["Text"] = new SolidColorBrush(Color.FromRgb(234, 246, 255));
         app.Resources["Card"] = new SolidColorBrush(Color.FromRgb(18, 31, 50));
         app.Resources["Border"] = new SolidColorBrush(Color.FromRgb(38, 67, 101));
-        var window = new MainWindow();
-        if (args.Length > 0) window.Loaded += async (_, _) => await window.OpenProjectPathAsync(args[0]);
-        app.Run(window);
+        app.Run(new MainWindow(args.FirstOrDefault()));
     }
 }

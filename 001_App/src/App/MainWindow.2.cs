@@ -17,7 +17,7 @@ public partial class MainWindow:Window
   project.Attributions.Add(new AttributionRecord{AssetId=asset.Id,Creator=AiCreator.Text.Trim(),Licence=AiLicence.Text.Trim(),SourceUrl=AiSourceUrl.Text.Trim(),Notice=$"{aiJob.ProviderId} · {aiJob.Capability} · SHA-256 {aiJob.OutputSha256}"});
   aiJob.Creator=AiCreator.Text.Trim();aiJob.Licence=AiLicence.Text.Trim();aiJob.SourceUrl=AiSourceUrl.Text.Trim();aiJob.OutputAssetId=asset.Id;
   ai.Accept(aiJob.Id);
-  AssetList.Items.Refresh();
+  RefreshAssets();
   RefreshAiJobs(aiJob);
   Changed(false);
  }

@@ -128,7 +128,21 @@ public partial class MainWindow
         foreach (var bookmark in copy.CameraBookmarks) bookmark.Id = Ids.New("camera");
         var ids = new Dictionary<string, string>();
         foreach (var entity in copy.Entities) { var old = entity.Id; Reseed(entity); ids.TryAdd(old, entity.Id); }
-        foreach (var entity in copy.Entities) if (ids.TryGetValue(entity.ParentId, out var parent)) entity.ParentId = parent;
+        foreach (var entity in copy.Entities)
+        {
+            if (ids.TryGetValue(entity.ParentId, out var parent)) entity.ParentId = parent;
+            foreach (var component in entity.Components) Remap(component.Properties, ids);
+            foreach (var action in entity.Behaviors.SelectMany(x => x.Actions)) Remap(action.Parameters, ids);
+        }
+    }
+
+    private static void Remap(JsonNode? node, Dictionary<string, string> ids)
+    {
+        static string? Mapped(JsonNode? value, Dictionary<string, string> ids) => value is JsonValue text && text.TryGetValue<string>(out var old) && ids.TryGetValue(old, out var id) ? id : null;
+        if (node is JsonObject obj)
+            foreach (var (key, value) in obj.ToList()) { if (Mapped(value, ids) is { } id) obj[key] = id; else Remap(value, ids); }
+        else if (node is JsonArray array)
+            for (var i = 0; i < array.Count; i++) { if (Mapped(array[i], ids) is { } id) array[i] = id; else Remap(array[i], ids); }
     }
 
     private string ResourceUse(out string detail)

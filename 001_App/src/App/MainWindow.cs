@@ -12,7 +12,7 @@ public partial class MainWindow : Window
 
     internal TextBox SearchBox = new() { Margin = new Thickness(2) };
     internal ListBox WorldList = new() { Height = 100, Margin = new Thickness(2) };
-    internal ListBox EntityList = new() { Height = 160, Margin = new Thickness(2) };
+    internal ListBox EntityList = new() { Height = 160, Margin = new Thickness(2), SelectionMode = SelectionMode.Extended };
     internal TextBox AssetSearch = new() { Margin = new Thickness(2) };
     internal CheckBox AssetFavouritesOnly = new() { Content = "Favourites only", Margin = new Thickness(2) };
     internal ListBox AssetList = new() { Height = 160, Margin = new Thickness(2) };

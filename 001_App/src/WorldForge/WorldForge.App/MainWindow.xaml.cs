@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private Point assetDragStart; private bool assetDragArmed;
     private QuestGraph? selectedQuest; private QuestNode? selectedQuestNode; private QuestTransition? selectedQuestTransition; private QuestNode? draggedQuestNode; private Point questDragStart; private double questDragOriginX; private double questDragOriginY; private bool questDragRecorded;
 
-    public MainWindow()
+    public MainWindow(string? startPath = null)
     {
         InitializeComponent();
         ApplyControlTooltips();
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         autosave.Start();
         Closing += ClosingWindow;
         PreviewKeyDown += Hotkey;
-        Loaded += async (_, _) => { await InitializeMonacoAsync(); await RecoverLastSessionAsync(); };
+        Loaded += async (_, _) => { await InitializeMonacoAsync(); await (startPath is null ? RecoverLastSessionAsync() : OpenProjectPathAsync(startPath)); };
     }
 
     public async Task OpenProjectPathAsync(string path)
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         QuestGraphList.ItemsSource = project.QuestGraphs;
         world = project.Worlds.FirstOrDefault(x => x.Id == project.InitialWorldId) ?? project.Worlds.FirstOrDefault(); WorldList.SelectedItem = world;
         UiList.ItemsSource = project.UiDocuments; DataSourceList.ItemsSource = project.DataSources; DataBindingList.ItemsSource = project.DataBindings;
-        LoadSettings(); RefreshWorld(); RefreshCodeDocuments(); RefreshCaption(); ValidateNow(); SaveLastProject();
+        LoadSettings(); RefreshWorld(); RefreshCodeDocuments(); RefreshCaption(); ValidateNow(); SaveLastProject(); PetStatus.Text = ResourceUse(out _);
         await StartPreviewAsync(true);
         ViewportEmpty.Visibility = Visibility.Collapsed; selectedQuest = project.QuestGraphs.FirstOrDefault(); QuestGraphList.SelectedItem = selectedQuest; RefreshQuestGraph();
         RefreshAiJobs();
@@ -203,6 +203,6 @@ public partial class MainWindow : Window
     private void Entity_SelectionChanged(object s, SelectionChangedEventArgs e) { entity = EntityList.SelectedItem as EntityDocument; LoadInspector(); if (entity != null) Send(new { type = "selectEntity", id = entity.Id }); }
     private void LoadInspector()
     {
-        inspectorLoading = true; var t = entity?.Transform; EntityName.Text = entity?.Name ?? ""; PosX.Text = F(t?.Position.X); PosY.Text = F(t?.Position.Y); PosZ.Text = F(t?.Position.Z); RotX.Text = F(t?.Rotation.X); RotY.Text = F(t?.Rotation.Y); RotZ.Text = F(t?.Rotation.Z); ScaleX.Text = F(t?.Scale.X); ScaleY.Text = F(t?.Scale.Y); ScaleZ.Text = F(t?.Scale.Z); VisibleCheck.IsChecked = entity?.Visible; LockedCheck.IsChecked = entity?.Locked; ComponentList.ItemsSource = entity?.Components; BehaviorList.ItemsSource = entity?.Behaviors; inspectorLoading = false;
+        inspectorLoading = true; var t = entity?.Transform; EntityName.Text = entity?.Name ?? ""; PosX.Text = F(t?.Position.X); PosY.Text = F(t?.Position.Y); PosZ.Text = F(t?.Position.Z); RotX.Text = F(t?.Rotation.X); RotY.Text = F(t?.Rotation.Y); RotZ.Text = F(t?.Rotation.Z); ScaleX.Text = F(t?.Scale.X); ScaleY.Text = F(t?.Scale.Y); ScaleZ.Text = F(t?.Scale.Z); VisibleCheck.IsChecked = entity?.Visible; LockedCheck.IsChecked = entity?.Locked; ComponentList.ItemsSource = null; ComponentList.ItemsSource = entity?.Components; BehaviorList.ItemsSource = null; BehaviorList.ItemsSource = entity?.Behaviors; inspectorLoading = false;
     }
 }
