@@ -21,10 +21,14 @@ public sealed class AiJobTests
     public async Task ProceduralJobAwaitsApprovalThenIsAccepted()
     {
         using var temp = new TempFolder();
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
         var manager = new AiJobManager();
         var record = manager.Start(new ProceduralGeometryProvider(), new AiGenerationRequest { Prompt = "A red kiosk", ProjectRoot = temp.Path }, new(), new NoCredentials());
         Assert.Equal(AiJobState.AwaitingApproval, (await Settled(manager, record)).State);
         Assert.True(File.Exists(record.OutputAssetId));
+        Assert.DoesNotContain(",", File.ReadAllText(record.OutputAssetId));
+        var again = await Settled(manager, manager.Start(new ProceduralGeometryProvider(), new AiGenerationRequest { Prompt = "A red kiosk", ProjectRoot = temp.Path }, new(), new NoCredentials()));
+        Assert.NotEqual(record.OutputAssetId, again.OutputAssetId);
         Assert.Equal(3 * 6 * 2, (await ModelInspector.InspectAsync(record.OutputAssetId)).PolygonCount);
         Assert.Equal(64, record.OutputSha256.Length);
         Assert.True(manager.Accept(record.Id));

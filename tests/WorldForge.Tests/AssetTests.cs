@@ -6,7 +6,7 @@ namespace WorldForge.Tests;
 
 public sealed class AssetTests
 {
-    const string Gltf = """{"asset":{"version":"2.0"},"accessors":[{"count":6}],"meshes":[{"primitives":[{"attributes":{"POSITION":0}}]}],"animations":[{"name":"Spin"}]}""";
+    const string Gltf = """{"asset":{"version":"2.0"},"accessors":[{"count":6},{"count":9}],"meshes":[{"primitives":[{"attributes":{"POSITION":0}},{"attributes":{"POSITION":0},"indices":1}]}],"animations":[{"name":"Spin"}]}""";
 
     [Fact]
     public async Task ImportCopiesModelsAndCountsTheirPolygons()
@@ -21,7 +21,7 @@ public sealed class AssetTests
         Assert.StartsWith("assets/models/", obj.RelativePath);
         Assert.True(File.Exists(Path.Combine(temp["project"], obj.RelativePath)));
         var gltf = await importer.ImportAsync(temp["project"], temp["model.gltf"]);
-        Assert.Equal((2, TrustLevel.Trusted), (gltf.PolygonCount, gltf.Trust));
+        Assert.Equal((5, TrustLevel.Trusted), (gltf.PolygonCount, gltf.Trust));
         Assert.Equal(["Spin"], gltf.AnimationClips);
     }
 
@@ -30,8 +30,10 @@ public sealed class AssetTests
     {
         using var temp = new TempFolder();
         File.WriteAllText(temp["bad.svg"], "<svg><script>alert(1)</script></svg>");
+        File.WriteAllText(temp["click.svg"], "<svg><rect onclick = \"alert(1)\"/></svg>");
         File.WriteAllText(temp["tool.exe"], "MZ");
         await Assert.ThrowsAsync<InvalidDataException>(() => new AssetImporter().ImportAsync(temp["project"], temp["bad.svg"]));
+        await Assert.ThrowsAsync<InvalidDataException>(() => new AssetImporter().ImportAsync(temp["project"], temp["click.svg"]));
         await Assert.ThrowsAsync<InvalidDataException>(() => new AssetImporter().ImportAsync(temp["project"], temp["tool.exe"]));
     }
 

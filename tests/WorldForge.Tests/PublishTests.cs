@@ -76,6 +76,8 @@ public sealed class PublishTests
         var secrets = new Secrets();
         secrets.Set("sftp-test", Env("PASSWORD"));
         var publisher = new WebsitePublisher(secrets);
+        var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => publisher.TestConnectionAsync(new PublishingProfile { Kind = PublishKind.Sftp, Host = "localhost", Port = profile.Port, UserName = profile.UserName, CredentialKey = "sftp-test", RemoteRoot = "public" }));
+        Assert.Contains("known_hosts", unknown.Message);
         Assert.Contains("will be created", await publisher.TestConnectionAsync(profile));
         await publisher.PublishAsync(site, profile, false);
         File.WriteAllText(temp["site/index.html"], "<p>v2</p>");

@@ -39,6 +39,12 @@ public sealed class ValidationTests
         edge.Condition = QuestConditionKind.LacksItem;
         edge.ConditionKey = "";
         Assert.Contains("QUEST_EDGE_ITEM", Codes(project));
+
+        QuestNode start = new() { Id = "S" }, x = new() { Id = "X" }, a = new() { Id = "A" }, b = new() { Id = "B", Kind = QuestNodeKind.Complete };
+        start.Transitions.AddRange([new() { TargetNodeId = "x" }, new() { TargetNodeId = "A" }, new() { TargetNodeId = "B" }]);
+        a.Transitions.Add(new() { TargetNodeId = "B" });
+        project.QuestGraphs.Add(new QuestGraph { Name = "Diamond", StartNodeId = "S", Nodes = [start, x, a, b] });
+        Assert.DoesNotContain("QUEST_NODE_UNREACHABLE", Codes(project));
     }
 
     [Fact]

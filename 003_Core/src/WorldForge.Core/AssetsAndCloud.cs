@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace WorldForge.Core;
 
@@ -41,7 +42,7 @@ public sealed class AssetImporter
     static async Task ValidateSvgAsync(string file, CancellationToken cancellationToken)
     {
         string text = (await File.ReadAllTextAsync(file, cancellationToken)).ToLowerInvariant();
-        if (text.Contains("<script") || text.Contains("javascript:") || text.Contains("onload=") || text.Contains("onerror="))
+        if (text.Contains("<script") || text.Contains("javascript:") || Regex.IsMatch(text, @"\son[a-z]+\s*="))
             throw new InvalidDataException("SVG contains active scripting or event handlers and was rejected.");
     }
 }
@@ -80,7 +81,7 @@ public static class ModelInspector
         int count=0;
         if(root.TryGetProperty("meshes",out var meshes)) foreach(var mesh in meshes.EnumerateArray()) foreach(var prim in mesh.GetProperty("primitives").EnumerateArray())
         {
-            if(prim.TryGetProperty("indices",out _)) count+=0;
+            if(prim.TryGetProperty("indices",out var ind)) count+=root.TryGetProperty("accessors",out var ia) && ind.GetInt32()<ia.GetArrayLength() ? ia[ind.GetInt32()].GetProperty("count").GetInt32()/3 : 0;
             else if(prim.TryGetProperty("attributes",out var attr) && attr.TryGetProperty("POSITION",out var pos) && root.TryGetProperty("accessors",out var acc) && pos.GetInt32()<acc.GetArrayLength()) count+=acc[pos.GetInt32()].GetProperty("count").GetInt32()/3;
         }
         return new(count,clips);

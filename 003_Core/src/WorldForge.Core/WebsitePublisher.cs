@@ -1,7 +1,9 @@
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using Meziantou.Framework.Win32;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace WorldForge.Core;
 
@@ -157,8 +159,27 @@ public sealed class WebsitePublisher(ICredentialStore credentials)
     SftpClient ConnectSftp(PublishingProfile profile)
     {
         var client = new SftpClient(profile.Host, profile.Port, profile.UserName, Secret(profile));
-        client.Connect();
+        string? refused = null;
+        client.HostKeyReceived += (_, e) => { e.CanTrust = KnownHost(profile.Host, profile.Port, e.HostKey); if (!e.CanTrust) refused = e.FingerPrintSHA256; };
+        try { client.Connect(); }
+        catch (SshConnectionException) when (refused is not null)
+        {
+            client.Dispose();
+            throw new InvalidOperationException($"The host key of {profile.Host}:{profile.Port} (SHA256:{refused}) is not in {KnownHostsFile}. Connect once with ssh and check the fingerprint, or add the key with ssh-keyscan.");
+        }
         return client;
+    }
+
+    static string KnownHostsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+
+    /// <summary>Whether ~/.ssh/known_hosts lists this key for the host, by name or hashed (OpenSSH's [host]:port form off port 22).</summary>
+    static bool KnownHost(string host, int port, byte[] key)
+    {
+        var name = port == 22 ? host.ToLowerInvariant() : $"[{host.ToLowerInvariant()}]:{port}";
+        var encoded = Convert.ToBase64String(key);
+        return File.Exists(KnownHostsFile) && File.ReadLines(KnownHostsFile).Select(x => x.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries)).Any(x =>
+            x.Length >= 3 && x[2] == encoded && x[0].Split(',').Any(pattern => pattern == name || pattern.Split('|') is ["", "1", var salt, var hash]
+                && Convert.ToBase64String(HMACSHA1.HashData(Convert.FromBase64String(salt), Encoding.UTF8.GetBytes(name))) == hash));
     }
 
     async Task<string> ConnectorAsync(PublishingProfile profile, HttpMethod method, string action, HttpContent? content, CancellationToken cancellationToken)

@@ -435,8 +435,8 @@ public sealed class ProjectValidator
     {
      var reachable=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
      var stack=new Stack<string>();stack.Push(graph.StartNodeId);
-     while(stack.TryPop(out var current) && reachable.Add(current))
-      foreach(var node in graph.Nodes.First(x=>x.Id==current).Transitions.Select(x=>x.TargetNodeId).Where(nodeIds.Contains))stack.Push(node);
+     while(stack.TryPop(out var current))
+      if(reachable.Add(current))foreach(var node in graph.Nodes.First(x=>string.Equals(x.Id,current,StringComparison.OrdinalIgnoreCase)).Transitions.Select(x=>x.TargetNodeId).Where(nodeIds.Contains))stack.Push(node);
      foreach(var node in graph.Nodes.Where(x=>!reachable.Contains(x.Id)))
       Add("Warning","QUEST_NODE_UNREACHABLE","Quest node "+node.Name+" is unreachable from the start node.",node.Id);
     }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -75,7 +76,9 @@ public sealed class ProceduralGeometryProvider : IAiAssetProvider
         var kind = lower.Contains("portal") ? "portal" : lower.Contains("shelf") ? "shelves" : lower.Contains("kiosk") ? "kiosk" : "object";
         var directory = SafePaths.ResolveWithin(request.ProjectRoot, "assets/models/generated");
         Directory.CreateDirectory(directory);
-        var name = SafePaths.SanitizeFileName($"{kind}-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}");
+        var stamp = SafePaths.SanitizeFileName($"{kind}-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}");
+        var name = stamp;
+        for (var n = 2; File.Exists(Path.Combine(directory, name + ".obj")); n++) name = $"{stamp}-{n}";
         var output = Path.Combine(directory, name + ".obj");
         progress?.Report(35);
 
@@ -149,12 +152,14 @@ public sealed class HttpAiAssetProvider(string id, string displayName, IReadOnly
         if (!AssetImporter.Allowed.ContainsKey(extension)) return new() { Status = $"Provider returned unsupported asset type {extension}." };
         var directory = SafePaths.ResolveWithin(request.ProjectRoot, "assets/models/generated");
         Directory.CreateDirectory(directory);
-        var output = Path.Combine(directory, SafePaths.SanitizeFileName(root.TryGetProperty("name", out var suggestion) ? suggestion.GetString() ?? "generated" : "generated") + extension);
+        var name = SafePaths.SanitizeFileName(root.TryGetProperty("name", out var suggestion) ? suggestion.GetString() ?? "generated" : "generated");
+        var output = Path.Combine(directory, name + extension);
         using var download = await Client.GetAsync(asset, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         download.EnsureSuccessStatusCode();
         if (download.Content.Headers.ContentLength is > 500L * 1024 * 1024) return new() { Status = "Provider asset exceeds the 500 MB approval limit." };
         await using var remote = await download.Content.ReadAsStreamAsync(cancellationToken);
-        await using var local = File.Create(output);
+        for (var n = 2; File.Exists(output); n++) output = Path.Combine(directory, $"{name}-{n}{extension}");
+        await using var local = new FileStream(output, FileMode.CreateNew);
         var buffer = new byte[81920];
         long total = 0;
         int read;
@@ -245,6 +250,6 @@ internal static class ObjFactory
     public static string Box(string name) => Cuboid(name, -0.5, 0, -0.5, 1, 1, 1);
     public static string Kiosk(string name) => Cuboid(name + "_base", -1, 0, -0.65, 2, 0.3, 1.3) + Cuboid(name + "_body", -0.8, 0.3, -0.5, 1.6, 1.8, 1.0) + Cuboid(name + "_screen", -0.55, 1.0, -0.56, 1.1, 0.65, 0.08);
     public static string Shelves(string name) { var obj = Cuboid(name + "_left", -1, 0, -0.25, 0.12, 2.4, 0.5) + Cuboid(name + "_right", .88, 0, -0.25, .12, 2.4, .5); for (var i = 0; i < 5; i++) obj += Cuboid(name + "_shelf" + i, -1, i * .55, -.3, 2, .1, .6); return obj; }
-    public static string Portal(string name) { var sb = new StringBuilder("o " + name + "\n"); int offset = 1; for (int i = 0; i < 24; i++) { var a = i * Math.PI * 2 / 24; var b = (i + 1) * Math.PI * 2 / 24; foreach (var radius in new[] { 1.5, 1.8 }) { sb.AppendLine($"v {Math.Cos(a) * radius:F4} {(Math.Sin(a) * radius) + 1.8:F4} 0"); sb.AppendLine($"v {Math.Cos(b) * radius:F4} {(Math.Sin(b) * radius) + 1.8:F4} 0"); } sb.AppendLine($"f {offset} {offset + 1} {offset + 3} {offset + 2}"); offset += 4; } return sb.ToString(); }
-    private static string Cuboid(string name, double x, double y, double z, double w, double h, double d) => $"o {name}\nv {x} {y} {z}\nv {x + w} {y} {z}\nv {x + w} {y + h} {z}\nv {x} {y + h} {z}\nv {x} {y} {z + d}\nv {x + w} {y} {z + d}\nv {x + w} {y + h} {z + d}\nv {x} {y + h} {z + d}\nf -8 -7 -6 -5\nf -4 -1 -2 -3\nf -8 -4 -3 -7\nf -7 -3 -2 -6\nf -6 -2 -1 -5\nf -5 -1 -4 -8\n";
+    public static string Portal(string name) { var sb = new StringBuilder("o " + name + "\n"); int offset = 1; for (int i = 0; i < 24; i++) { var a = i * Math.PI * 2 / 24; var b = (i + 1) * Math.PI * 2 / 24; foreach (var radius in new[] { 1.5, 1.8 }) { sb.AppendLine(CultureInfo.InvariantCulture, $"v {Math.Cos(a) * radius:F4} {(Math.Sin(a) * radius) + 1.8:F4} 0"); sb.AppendLine(CultureInfo.InvariantCulture, $"v {Math.Cos(b) * radius:F4} {(Math.Sin(b) * radius) + 1.8:F4} 0"); } sb.AppendLine($"f {offset} {offset + 1} {offset + 3} {offset + 2}"); offset += 4; } return sb.ToString(); }
+    private static string Cuboid(string name, double x, double y, double z, double w, double h, double d) => string.Create(CultureInfo.InvariantCulture, $"o {name}\nv {x} {y} {z}\nv {x + w} {y} {z}\nv {x + w} {y + h} {z}\nv {x} {y + h} {z}\nv {x} {y} {z + d}\nv {x + w} {y} {z + d}\nv {x + w} {y + h} {z + d}\nv {x} {y + h} {z + d}\nf -8 -7 -6 -5\nf -4 -1 -2 -3\nf -8 -4 -3 -7\nf -7 -3 -2 -6\nf -6 -2 -1 -5\nf -5 -1 -4 -8\n");
 }
