@@ -181,7 +181,7 @@ public partial class MainWindow
         if(project is null||root is null)return;
         var dialog=new OpenFileDialog{Multiselect=true,Filter="Supported assets|*.glb;*.gltf;*.obj;*.fbx;*.png;*.jpg;*.jpeg;*.webp;*.svg;*.hdr;*.mp3;*.wav;*.ogg;*.mp4;*.webm"};
         if(dialog.ShowDialog()!=true)return;
-        foreach(var file in dialog.FileNames){var asset=await importer.ImportAsync(root,file);if(!project.Assets.Any(x=>x.Sha256==asset.Sha256))project.Assets.Add(asset);}
+        foreach(var file in dialog.FileNames){try{var asset=await importer.ImportAsync(root,file);if(!project.Assets.Any(x=>x.Sha256==asset.Sha256))project.Assets.Add(asset);}catch(Exception ex){MessageBox.Show(this,ex.Message,"Could not import "+Path.GetFileName(file),MessageBoxButton.OK,MessageBoxImage.Warning);}}
         Changed(false);RefreshAssets();ValidateNow();
     }
     private void RefreshAssets()

@@ -100,6 +100,7 @@ public sealed class DataGlobeLayerEditorDialog : Window
     private static void Add(Panel panel, string label, UIElement control) { panel.Children.Add(DialogUi.Label(label)); panel.Children.Add(control); }
     private static Button Button(string text, RoutedEventHandler handler, string tip) { var b = DialogUi.Button(text, handler); b.ToolTip = tip; return b; }
     private static double Parse(string value, double fallback) => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : fallback;
+    private static bool Coordinate(JsonObject record, string key, double limit) => Parse(record[key]?.ToString() ?? "", double.NaN) is var v && double.IsFinite(v) && Math.Abs(v) <= limit;
 
     private void RefreshLayers(int select = -2)
     {
@@ -157,6 +158,10 @@ public sealed class DataGlobeLayerEditorDialog : Window
         try
         {
             var parsed = JsonNode.Parse(records.Text) as JsonArray ?? throw new JsonException("Records must be a JSON array.");
+            var arcs = layerType.SelectedItem?.ToString() == "arcs";
+            for (var i = 0; i < parsed.Count; i++)
+                if (parsed[i] is not JsonObject record || !Coordinate(record, "lat", 90) || !Coordinate(record, "lng", 180) || arcs && (!Coordinate(record, "endLat", 90) || !Coordinate(record, "endLng", 180)))
+                    throw new JsonException($"Record {i + 1} needs lat (-90 to 90) and lng (-180 to 180){(arcs ? ", and endLat/endLng for an arc" : "")}.");
             var id = layerId.Text.Trim();
             if (string.IsNullOrWhiteSpace(id)) throw new InvalidOperationException("Stable ID is required.");
             layer["id"] = id; layer["name"] = string.IsNullOrWhiteSpace(layerName.Text) ? id : layerName.Text.Trim();

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
             aiJob = record; AiProgress.Value = record.ProgressPercent;
             AiState.Text = $"{record.State} · {record.Status}"; RefreshAiJobs(record);
         });
-        autosave.Tick += async (_, _) => { if (dirty && project?.Settings.Autosave == true && root != null) { await store.AutosaveAsync(root, project); Status("Autosaved recovery state"); } };
+        autosave.Tick += async (_, _) => { if (dirty && project?.Settings.Autosave == true && root != null) { try { await store.AutosaveAsync(root, project); Status("Autosaved recovery state"); } catch (Exception ex) { Status("Autosave failed: " + ex.Message); } } };
         autosave.Start();
         Closing += ClosingWindow;
         PreviewKeyDown += Hotkey;
@@ -50,8 +50,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            root = Directory.Exists(path) ? Path.GetFullPath(path) : Path.GetDirectoryName(Path.GetFullPath(path))!;
-            project = await store.OpenAsync(path); dirty = false;
+            var folder = Directory.Exists(path) ? Path.GetFullPath(path) : Path.GetDirectoryName(Path.GetFullPath(path))!;
+            project = await store.OpenAsync(path); root = folder; dirty = false;
             await LoadWorkspaceAsync();
             Status("Project opened from command line");
         }
@@ -144,8 +144,9 @@ public partial class MainWindow : Window
         if (!ConfirmDiscard()) return;
         var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Open WorldForge project", Filter = "WorldForge project|project.json|All files|*.*" };
         if (dialog.ShowDialog() != true) return;
-        root = Path.GetDirectoryName(dialog.FileName);
-        project = await store.OpenAsync(dialog.FileName); dirty = false;
+        var folder = Path.GetDirectoryName(dialog.FileName);
+        try { project = await store.OpenAsync(dialog.FileName); } catch (Exception ex) { Status("Could not open project: " + ex.Message); return; }
+        root = folder; dirty = false;
         await LoadWorkspaceAsync(); Status("Project opened and references validated");
     }
     private async void Recent_Click(object s, RoutedEventArgs e)

@@ -51,7 +51,7 @@ public sealed class BehaviorEditorDialog : Window
     }
     private void Save(object s, RoutedEventArgs e)
     {
-        if (actions.SelectedItem is not null) UpdateAction(s,e);
+        if (actions.SelectedItem is not null) { UpdateAction(s,e); if (state.Text != "Action valid") return; }
         Result.Name = string.IsNullOrWhiteSpace(name.Text)?"Interaction":name.Text.Trim(); Result.Event=string.IsNullOrWhiteSpace(eventName.Text)?"click":eventName.Text.Trim().ToLowerInvariant();
         if (Result.Actions.Count==0) { state.Text="A behavior needs at least one action."; return; }
         DialogResult=true;
