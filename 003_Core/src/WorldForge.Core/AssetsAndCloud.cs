@@ -81,8 +81,7 @@ public static class ModelInspector
         int count=0;
         if(root.TryGetProperty("meshes",out var meshes)) foreach(var mesh in meshes.EnumerateArray()) foreach(var prim in mesh.GetProperty("primitives").EnumerateArray())
         {
-            if(prim.TryGetProperty("indices",out var ind)) count+=root.TryGetProperty("accessors",out var ia) && ind.GetInt32()<ia.GetArrayLength() ? ia[ind.GetInt32()].GetProperty("count").GetInt32()/3 : 0;
-            else if(prim.TryGetProperty("attributes",out var attr) && attr.TryGetProperty("POSITION",out var pos) && root.TryGetProperty("accessors",out var acc) && pos.GetInt32()<acc.GetArrayLength()) count+=acc[pos.GetInt32()].GetProperty("count").GetInt32()/3;
+            if((prim.TryGetProperty("indices",out var accessor) || prim.TryGetProperty("attributes",out var attr) && attr.TryGetProperty("POSITION",out accessor)) && root.TryGetProperty("accessors",out var acc) && accessor.GetInt32()<acc.GetArrayLength()) count+=acc[accessor.GetInt32()].GetProperty("count").GetInt32()/3;
         }
         return new(count,clips);
     }
