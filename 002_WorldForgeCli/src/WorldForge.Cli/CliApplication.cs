@@ -5,7 +5,7 @@ namespace WorldForge.Cli;
 
 public static class CliApplication
 {
-    private const string Help = "WorldForge Ultimate CLI 2.2.0\n\n  create           --path DIR [--name NAME] [--template NAME]\n  validate         --project DIR [--json]\n  build|export     --project DIR [--output DIR] [--development] [--no-pwa]\n  package          --project DIR [--input DIR] [--output FILE.zip]\n  publish          --project DIR --profile NAME [--input DIR] (--dry-run | --yes)\n  test-publish     --project DIR --profile NAME\n  rollback-connector --project DIR --profile NAME --yes\n  list-worlds      --project DIR [--json]\n  list-assets      --project DIR [--json]\n  list-data-sources --project DIR [--json]\n  preview-data     --project DIR --source NAME [--page N] [--capture-snapshot --yes] [--json]\n  check-references --project DIR [--json]\n  optimize         --project DIR [--mobile] [--max-dimension 1280] [--quality 82] [--yes] [--json]\n\nMutating publish operations require --yes. Without --yes, optimize is a report-only dry run. --mobile generates real WebP variants for supported raster images while preserving originals.";
+    private const string Help = $"{WorldForgeVersion.Product} CLI {WorldForgeVersion.Version}\n\n  create           --path DIR [--name NAME] [--template NAME]\n  validate         --project DIR [--json]\n  build|export     --project DIR [--output DIR] [--development] [--no-pwa]\n  package          --project DIR [--input DIR] [--output FILE.zip]\n  publish          --project DIR --profile NAME [--input DIR] (--dry-run | --yes)\n  test-publish     --project DIR --profile NAME\n  rollback-connector --project DIR --profile NAME --yes\n  list-worlds      --project DIR [--json]\n  list-assets      --project DIR [--json]\n  list-data-sources --project DIR [--json]\n  preview-data     --project DIR --source NAME [--page N] [--capture-snapshot --yes] [--json]\n  check-references --project DIR [--json]\n  optimize         --project DIR [--mobile] [--max-dimension 1280] [--quality 82] [--yes] [--json]\n\nMutating publish operations require --yes. Without --yes, optimize is a report-only dry run. --mobile generates real WebP variants for supported raster images while preserving originals.";
 
     public static async Task<int> RunAsync(
         string[] args,
@@ -23,7 +23,7 @@ public static class CliApplication
 
             if (args[0] is "version" or "--version")
             {
-                await output.WriteLineAsync("2.2.0");
+                await output.WriteLineAsync(WorldForgeVersion.Version);
                 return 0;
             }
 
@@ -212,7 +212,7 @@ public static class CliApplication
                     var result = await AssetOptimizer.GenerateMobileVariantAsync(root, asset,
                         int.TryParse(One(o, "max-dimension"), out var max) ? max : 1280,
                         int.TryParse(One(o, "quality"), out var q) ? q : 82, ct);
-                    generated.Add(new { asset.Id, asset.Name, result.Status, OriginalBytes = result.OriginalBytes, VariantBytes = result.VariantBytes, SavedBytes = result.SavedBytes, Ratio = result.Ratio, result.Variant });
+                    generated.Add(new { asset.Id, asset.Name, result.Status, result.OriginalBytes, result.VariantBytes, result.SavedBytes, result.Ratio, result.Variant });
                 }
             }
             foreach (var asset in unused)

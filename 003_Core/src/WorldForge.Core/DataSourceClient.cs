@@ -69,8 +69,8 @@ public sealed class DataSourceClient
         if (node is null || string.IsNullOrWhiteSpace(path) || path == "$") { return node; }
         foreach (string part in path.Trim().TrimStart('$').TrimStart('.').Split('.', StringSplitOptions.RemoveEmptyEntries))
         {
-            string name = part; int? index=null;const char OB='[';
-            if(part.IndexOf(OB)is >=0 and var bracket&&part.EndsWith(']')&&int.TryParse(part[(bracket+1)..^1],out int i)){name=part[..bracket];index=i;}
+            string name = part; int? index=null;
+            if(part.IndexOf('[')is >=0 and var bracket&&part.EndsWith(']')&&int.TryParse(part[(bracket+1)..^1],out int i)){name=part[..bracket];index=i;}
             if(name.Length>0)node=(node as JsonObject)?[name];if(index is not null)node=node is JsonArray array&&index>=0&&index<array.Count?array[index.Value]:null;if(node is null)return null;
         }
         return node;

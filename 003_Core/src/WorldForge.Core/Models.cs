@@ -4,7 +4,7 @@ namespace WorldForge.Core;
 
 public sealed class WorldForgeProject
 {
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = WorldForgeVersion.ProjectSchema;
     public string Id { get; set; } = Ids.New("project");
     public string Name { get; set; } = "My WorldForge Project";
     public string Description { get; set; } = "Interactive multi-world experience";

@@ -10,7 +10,7 @@ public sealed class ProjectValidator
  {
   var issues=new List<ValidationIssue>();
   void Add(string severity,string code,string message,string location)=>issues.Add(new(){Severity=severity,Code=code,Message=message,Location=location});
-  if(project.SchemaVersion>1)Add("Fatal","SCHEMA_NEWER",$"Project schema {project.SchemaVersion} is newer than this editor supports.","project.json");
+  if(project.SchemaVersion>WorldForgeVersion.ProjectSchema)Add("Fatal","SCHEMA_NEWER",$"Project schema {project.SchemaVersion} is newer than this editor supports.","project.json");
   if(string.IsNullOrWhiteSpace(project.Name))Add("Error","PROJECT_NAME","Project name is required.","project.name");
   var worldIds=project.Worlds.Select(x=>x.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
   if(project.Worlds.Count==0)Add("Error","NO_WORLDS","Project must contain at least one world.","worlds");
