@@ -128,8 +128,8 @@ public partial class MainWindow : Window
 
     internal TextBlock StatusText = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0) };
     internal TextBlock StatsText = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0) };
-    internal Border ResourcePet = new() { Padding = new Thickness(6, 2, 6, 2), Cursor = System.Windows.Input.Cursors.Hand };
-    internal TextBlock PetStatus = new() { VerticalAlignment = VerticalAlignment.Center };
+    internal Border ResourceBudget = new() { Padding = new Thickness(6, 2, 6, 2), Cursor = System.Windows.Input.Cursors.Hand };
+    internal TextBlock ResourceBudgetText = new() { VerticalAlignment = VerticalAlignment.Center };
 
     void InitializeComponent()
     {
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         QuestTransitionList.SelectionChanged += QuestTransition_SelectionChanged;
         DataSourceList.SelectionChanged += DataSource_SelectionChanged;
         AiJobList.SelectionChanged += AiJob_SelectionChanged;
-        ResourcePet.MouseLeftButtonDown += Pet_Click;
+        ResourceBudget.MouseLeftButtonDown += ResourceBudget_Click;
 
         var toolbar = Wrap(
             ProjectCaption,
@@ -376,8 +376,8 @@ public partial class MainWindow : Window
         tabs.Items.Add(new TabItem { Header = "AI", Content = Scroll(aiTab) });
         tabs.Items.Add(new TabItem { Header = "Publish", Content = Scroll(publishTab) });
 
-        ResourcePet.Child = PetStatus;
-        var statusBar = Bar(StatusText, StatsText, ResourcePet);
+        ResourceBudget.Child = ResourceBudgetText;
+        var statusBar = Bar(StatusText, StatsText, ResourceBudget);
 
         var left = Scroll(scenePanel);
         left.Width = 280;

@@ -35,7 +35,7 @@ public partial class MainWindow
     {
         dirty = true;
         RefreshCaption();
-        PetStatus.Text = ResourceUse(out _);
+        ResourceBudgetText.Text = ResourceUse(out _);
         if (refreshPreview) _ = StartPreviewAsync(true);
     }
 
@@ -154,10 +154,10 @@ public partial class MainWindow
         return $"▲ {triangles * 100 / triangleBudget}% · ▦ {textures * 100 / textureBudget}%";
     }
 
-    private void Pet_Click(object sender, MouseButtonEventArgs e)
+    private void ResourceBudget_Click(object sender, MouseButtonEventArgs e)
     {
         if (project is null) return;
-        PetStatus.Text = ResourceUse(out var detail);
+        ResourceBudgetText.Text = ResourceUse(out var detail);
         MessageBox.Show(this, detail, "Mobile resource budgets", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 

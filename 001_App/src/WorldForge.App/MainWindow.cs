@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         if (project == null || root == null) return; var chooser = new Microsoft.Win32.OpenFolderDialog { Title = "Choose Save As destination" }; if (chooser.ShowDialog() != true) return;
         var target = UniqueFolder(Path.Combine(chooser.FolderName, SafePaths.SanitizeFileName(project.Name)));
         await store.ExportPackageAsync(root, Path.Combine(Path.GetTempPath(), project.Id + ".worldforge.zip")); // safe snapshot independent of Save As path
-        var package = Path.Combine(Path.GetTempPath(), project.Id + ".worldforge.zip"); await store.ImportPackageAsync(package, target); root = target; await Save_ClickAsync(); await LoadWorkspaceAsync();
+        var package = Path.Combine(Path.GetTempPath(), project.Id + ".worldforge.zip"); await store.ImportPackageAsync(package, target); root = target; await SaveAsync(); await LoadWorkspaceAsync();
     }
     private async void ImportProject_Click(object s, RoutedEventArgs e)
     {
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         var dialog = new Microsoft.Win32.SaveFileDialog { Title = "Export WorldForge project package", Filter = "WorldForge package|*.worldforge.zip", FileName = SafePaths.SanitizeFileName(project.Name) + ".worldforge.zip" };
         if (dialog.ShowDialog() != true) return; await store.ExportPackageAsync(root, dialog.FileName); Status("Project package exported");
     }
-    private async Task Save_ClickAsync() { if (project != null && root != null) { await store.SaveAsync(root, project, true); dirty = false; RefreshCaption(); } }
+    private async Task SaveAsync() { if (project != null && root != null) { await store.SaveAsync(root, project, true); dirty = false; RefreshCaption(); } }
 
     private async Task LoadWorkspaceAsync()
     {
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         QuestGraphList.ItemsSource = project.QuestGraphs;
         world = project.Worlds.FirstOrDefault(x => x.Id == project.InitialWorldId) ?? project.Worlds.FirstOrDefault(); WorldList.SelectedItem = world;
         UiList.ItemsSource = project.UiDocuments; DataSourceList.ItemsSource = project.DataSources; DataBindingList.ItemsSource = project.DataBindings;
-        LoadSettings(); RefreshWorld(); RefreshCodeDocuments(); RefreshCaption(); ValidateNow(); SaveLastProject(); PetStatus.Text = ResourceUse(out _);
+        LoadSettings(); RefreshWorld(); RefreshCodeDocuments(); RefreshCaption(); ValidateNow(); SaveLastProject(); ResourceBudgetText.Text = ResourceUse(out _);
         await StartPreviewAsync(true);
         ViewportEmpty.Visibility = Visibility.Collapsed; selectedQuest = project.QuestGraphs.FirstOrDefault(); QuestGraphList.SelectedItem = selectedQuest; RefreshQuestGraph();
         RefreshAiJobs();
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
     private void RefreshWorld()
     {
         if (world is null) return; EntityList.ItemsSource = null; EntityList.ItemsSource = FilteredEntities(); BackgroundColor.Text = world.Environment.BackgroundColor; FogDensity.Text = world.Environment.FogDensity.ToString(CultureInfo.InvariantCulture);
-        PortalList.ItemsSource = world.Entities.SelectMany(e => e.Components.Where(c => c.Type == "Portal").Select(c => (string)(c.Properties["destinationWorldId"]?.ToString() ?? "")));
+        PortalList.ItemsSource = world.Entities.SelectMany(e => e.Components.Where(c => c.Type == "Portal").Select(c => c.Properties["destinationWorldId"]?.ToString() ?? ""));
         DrawWorldGraph();
         CameraBookmarkCombo.ItemsSource = null; CameraBookmarkCombo.ItemsSource = world.CameraBookmarks; CameraBookmarkCombo.SelectedIndex = world.CameraBookmarks.Count > 0 ? 0 : -1;
         entity = null; LoadInspector(); RefreshCodeDocuments();
