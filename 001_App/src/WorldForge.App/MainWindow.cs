@@ -153,7 +153,7 @@ public partial class MainWindow : Window
     {
         var recent = ReadLastProject(); if (recent == null) { Status("No recent project is available"); return; } await OpenProjectPathAsync(recent);
     }
-    private async void Save_Click(object s, RoutedEventArgs e) { if (project == null || root == null) return; await store.SaveAsync(root, project, true); dirty = false; RefreshCaption(); Status("Saved atomically with version snapshot"); }
+    private async void Save_Click(object s, RoutedEventArgs e) { if (project == null || root == null) return; await SaveAsync(); Status("Saved atomically with version snapshot"); }
     private async void SaveAs_Click(object s, RoutedEventArgs e)
     {
         if (project == null || root == null) return; var chooser = new Microsoft.Win32.OpenFolderDialog { Title = "Choose Save As destination" }; if (chooser.ShowDialog() != true) return;
