@@ -60,6 +60,8 @@ public sealed class CliTests : IDisposable
         Assert.Equal("Demo", created.GetProperty("name").GetString());
         Assert.True(File.Exists(temp["project/data/jobs-snapshot.json"]));
         Assert.Equal("Demo", (await new ProjectStore().OpenAsync(Project)).Name);
+        var unnamed = await Json("create", "--path", temp["unnamed"] + Path.DirectorySeparatorChar);
+        Assert.Equal("unnamed", unnamed.GetProperty("name").GetString());
     }
 
     [Fact]

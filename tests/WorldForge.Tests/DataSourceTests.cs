@@ -38,16 +38,16 @@ public sealed class DataSourceTests
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();
-            var title = context.Request.QueryString["p"] + "/" + context.Request.QueryString["n"];
+            var title = context.Request.QueryString["p"] + "/" + context.Request.QueryString["n"] + "/" + context.Request.QueryString["tag"];
             var body = Encoding.UTF8.GetBytes("{\"data\":{\"items\":[{\"title\":\"" + title + "\"}]}}");
             context.Response.ContentType = "application/json";
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
         });
-        var source = new DataSourceDefinition { Kind = DataSourceKind.RestJson, Endpoint = $"http://127.0.0.1:{port}/feed", RecordsJsonPath = "data.items", PageParameter = "p", PageSizeParameter = "n", PageSize = 5 };
+        var source = new DataSourceDefinition { Kind = DataSourceKind.RestJson, Endpoint = $"http://127.0.0.1:{port}/feed?tag=a&tag=b", RecordsJsonPath = "data.items", PageParameter = "p", PageSizeParameter = "n", PageSize = 5 };
         var preview = await new DataSourceClient().PreviewAsync(Path.GetTempPath(), source, page: 3);
         await served;
-        Assert.Equal("3/5", preview.Records.Single()!["title"]!.GetValue<string>());
+        Assert.Equal("3/5/a,b", preview.Records.Single()!["title"]!.GetValue<string>());
     }
 
     [Fact]

@@ -78,6 +78,9 @@ public sealed class ExportTests
             Assert.Superset(new HashSet<string> { "index.html", asset.RelativePath }, zip.Entries.Select(x => x.FullName).ToHashSet());
         var error = await Assert.ThrowsAsync<DirectoryNotFoundException>(() => new WebsiteExporter().PackageAsync(temp["nothing"], temp["out/none.zip"]));
         Assert.Contains("Build", error.Message);
+        File.CreateSymbolicLink(temp["site/missing.txt"], temp["nowhere.txt"]);
+        await Assert.ThrowsAnyAsync<IOException>(() => new WebsiteExporter().PackageAsync(temp["site"], temp["out/broken.zip"]));
+        Assert.Empty(Directory.GetFiles(temp["out"], "broken.zip*"));
     }
 
     [Fact]

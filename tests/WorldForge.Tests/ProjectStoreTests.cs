@@ -53,6 +53,9 @@ public sealed class ProjectStoreTests
         await store.ExportPackageAsync(root, temp["site.zip"]);
         var imported = await store.ImportPackageAsync(temp["site.zip"], temp["copy"]);
         Assert.Equal(project.Id, (await store.OpenAsync(imported)).Id);
+        File.CreateSymbolicLink(temp["site/missing.txt"], temp["nowhere.txt"]);
+        await Assert.ThrowsAnyAsync<IOException>(() => store.ExportPackageAsync(root, temp["broken.zip"]));
+        Assert.Empty(Directory.GetFiles(temp.Path, "broken.zip*"));
 
         using (var zip = ZipFile.Open(temp["evil.zip"], ZipArchiveMode.Create))
         using (var writer = new StreamWriter(zip.CreateEntry("../escaped.txt").Open())) writer.Write("x");

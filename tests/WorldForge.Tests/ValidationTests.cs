@@ -56,5 +56,8 @@ public sealed class ValidationTests
         project.DataSources.Add(new DataSourceDefinition { Kind = DataSourceKind.RestJson, Endpoint = "http://example.com/feed" });
         project.DataSources.Add(new DataSourceDefinition { Kind = DataSourceKind.StaticJson, StaticJsonRelativePath = "data/missing.json" });
         Assert.Superset(new HashSet<string> { "DATA_PATH", "DATA_ENDPOINT", "DATA_FILE_MISSING" }, Codes(project, temp.Path).ToHashSet());
+        var local = ProjectTemplates.Create("Local", "Business landing world");
+        local.DataSources.Add(new DataSourceDefinition { Kind = DataSourceKind.RestJson, Endpoint = "ftp://127.0.0.1/feed" });
+        Assert.Contains("DATA_ENDPOINT", Codes(local));
     }
 }

@@ -11,14 +11,16 @@ public partial class MainWindow:Window
  {
   if(project is null||root is null||aiJob is null||aiJob.State!=AiJobState.AwaitingApproval||!File.Exists(aiJob.OutputAssetId))return;
   if(string.IsNullOrWhiteSpace(AiLicence.Text)){AiState.Text="APPROVAL BLOCKED · Confirm the asset licence before import.";return;}
-  string source=aiJob.OutputAssetId;
-  AssetRecord asset=await importer.ImportAsync(root,source,AiLicence.Text.Trim(),AiCreator.Text.Trim(),default);
+  AiGenerationRecord job=aiJob;string source=job.OutputAssetId,creator=AiCreator.Text.Trim(),licence=AiLicence.Text.Trim(),sourceUrl=AiSourceUrl.Text.Trim();
+  UIElement button=(UIElement)sender;button.IsEnabled=false;
+  AssetRecord asset;
+  try{asset=await importer.ImportAsync(root,source,licence,creator,default);}finally{button.IsEnabled=true;}
   project.Assets.Add(asset);
-  project.Attributions.Add(new AttributionRecord{AssetId=asset.Id,Creator=AiCreator.Text.Trim(),Licence=AiLicence.Text.Trim(),SourceUrl=AiSourceUrl.Text.Trim(),Notice=$"{aiJob.ProviderId} · {aiJob.Capability} · SHA-256 {aiJob.OutputSha256}"});
-  aiJob.Creator=AiCreator.Text.Trim();aiJob.Licence=AiLicence.Text.Trim();aiJob.SourceUrl=AiSourceUrl.Text.Trim();aiJob.OutputAssetId=asset.Id;
-  ai.Accept(aiJob.Id);
+  project.Attributions.Add(new AttributionRecord{AssetId=asset.Id,Creator=creator,Licence=licence,SourceUrl=sourceUrl,Notice=$"{job.ProviderId} · {job.Capability} · SHA-256 {job.OutputSha256}"});
+  job.Creator=creator;job.Licence=licence;job.SourceUrl=sourceUrl;job.OutputAssetId=asset.Id;
+  ai.Accept(job.Id);
   RefreshAssets();
-  RefreshAiJobs(aiJob);
+  RefreshAiJobs(job);
   Changed(false);
  }
 }

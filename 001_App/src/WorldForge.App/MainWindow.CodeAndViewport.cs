@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                 script.Contents = text; script.Trusted = false;
                 CodeState.Text = "Applied · script marked Review Required";
             }
-            CodeState.Text = "Valid · applied";
+            if (!doc.Key.StartsWith("script:")) CodeState.Text = "Valid · applied";
             Changed(true);
         }
         catch (Exception ex) { CodeState.Text = "ERROR · " + ex.Message; }
@@ -198,8 +198,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Tool_Click(object s, RoutedEventArgs e) { if (s is Button b) Send(new { type = "setTool", tool = b.Tag, space = SpaceCombo.SelectedIndex == 1 ? "local" : "world" }); }
-    private void Space_Changed(object s, SelectionChangedEventArgs e) => Send(new { type = "setTool", tool = "translate", space = SpaceCombo.SelectedIndex == 1 ? "local" : "world" });
+    private object activeTool = "translate";
+    private void Tool_Click(object s, RoutedEventArgs e) { if (s is Button b) Send(new { type = "setTool", tool = activeTool = b.Tag, space = SpaceCombo.SelectedIndex == 1 ? "local" : "world" }); }
+    private void Space_Changed(object s, SelectionChangedEventArgs e) => Send(new { type = "setTool", tool = activeTool, space = SpaceCombo.SelectedIndex == 1 ? "local" : "world" });
     private void Snap_Changed(object s, RoutedEventArgs e) => Send(new { type = "setSnap", position = SnapCheck.IsChecked == true ? .5 : 0, angle = SnapCheck.IsChecked == true ? 15 : 0, scale = SnapCheck.IsChecked == true ? .1 : 0 });
     private void Focus_Click(object s, RoutedEventArgs e) => Send(new { type = "focus" });
     private void Frame_Click(object s, RoutedEventArgs e) => Send(new { type = "frame" });

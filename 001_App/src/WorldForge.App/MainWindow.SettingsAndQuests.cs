@@ -27,13 +27,13 @@ public partial class MainWindow : Window
             var m = doc.RootElement;
             var type = m.GetProperty("type").GetString();
             if (type == "selected" && m.TryGetProperty("entityId", out var id)) EntityList.SelectedItem = world?.Entities.FirstOrDefault(x => x.Id == id.GetString());
-            if (type == "transform" && entity is not null && m.TryGetProperty("transform", out var t)) { Record("Transform gizmo"); entity.Transform = JsonSerializer.Deserialize<Transform3>(t.GetRawText(), ProjectJson.Options)!; LoadInspector(); Changed(false); }
+            if (type == "transform" && entity is not null && m.TryGetProperty("transform", out var t)) { var transform = JsonSerializer.Deserialize<Transform3>(t.GetRawText(), ProjectJson.Options)!; Record("Transform gizmo"); entity.Transform = transform; LoadInspector(); Changed(false); }
             if (type == "cameraCaptured" && world is not null)
             {
                 var pos = JsonSerializer.Deserialize<Vector3Data>(m.GetProperty("position").GetRawText(), ProjectJson.Options) ?? new Vector3Data(0,0,0);
                 var target = JsonSerializer.Deserialize<Vector3Data>(m.GetProperty("target").GetRawText(), ProjectJson.Options) ?? new Vector3Data(0,0,0);
-                Record("Capture camera bookmark");
                 var bookmark = new CameraBookmark { Name = $"View {world.CameraBookmarks.Count + 1}", Position = pos, Target = target, FieldOfView = m.TryGetProperty("fieldOfView", out var fovElement) ? fovElement.GetDouble() : 60 };
+                Record("Capture camera bookmark");
                 world.CameraBookmarks.Add(bookmark);
                 Changed(false);
                 RefreshWorld();
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             }
             if (type == "status") Status(m.TryGetProperty("message", out var msg) ? msg.GetString() ?? "Working" : "Working");
         }
-        catch { }
+        catch (Exception ex) { Status("Viewport message ignored · " + ex.Message); }
     }
     private async void Preview_Click(object sender, RoutedEventArgs e) { await StartPreviewAsync(false); Status("Live browser preview running locally"); }
     private async void Build_Click(object sender, RoutedEventArgs e)
@@ -64,7 +64,11 @@ public partial class MainWindow : Window
     {
         if (root is null) return;
         var exportDir = SafePaths.ResolveWithin(root, "exports/production");
-        if (!Directory.Exists(exportDir)) { Build_Click(sender, e); return; }
+        if (!Directory.Exists(exportDir))
+        {
+            var report = await exporter.ExportAsync(root, project!, exportDir, new(), default);
+            if (!report.Success) { BuildState.Text = string.Join(Environment.NewLine, report.Issues.Select(x => x.Message)); return; }
+        }
         var zip = SafePaths.ResolveWithin(root, "exports/" + SafePaths.SanitizeFileName(project?.Name ?? "world") + ".zip");
         await exporter.PackageAsync(exportDir, zip, default);
         BuildState.Text = "Package ready · " + zip;

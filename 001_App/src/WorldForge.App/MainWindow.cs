@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     public MainWindow(string? startPath = null)
     {
         InitializeComponent();
-        ApplyControlTooltips();
+        Loaded += (_, _) => ApplyControlTooltips();
         ComponentType.ItemsSource = ComponentTypes.All;
         ComponentType.SelectedIndex = 0;
         FillChoices();

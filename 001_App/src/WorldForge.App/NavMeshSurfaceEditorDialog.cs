@@ -76,7 +76,7 @@ public sealed class NavMeshSurfaceEditorDialog : Window
     {
         preview.Children.Clear();
         if(value["vertices"] is not JsonArray vertices || value["triangles"] is not JsonArray triangles || vertices.Count==0) return;
-        double widthValue=D(width.Text,30),depthValue=D(depth.Text,30); preview.Width=540;
+        double widthValue=Math.Clamp(D(width.Text,30),.5,2000),depthValue=Math.Clamp(D(depth.Text,30),.5,2000); preview.Width=540;
         System.Windows.Point Point(int index)
         {
             var point = vertices[index] as JsonArray;

@@ -67,7 +67,7 @@ public static class CliApplication
     private static async Task<object> Create(Dictionary<string, List<string>> o, CancellationToken ct)
     {
         var path = Required(o, "path");
-        var name = One(o, "name") ?? Path.GetFileName(path);
+        var name = One(o, "name") ?? Path.GetFileName(Path.TrimEndingDirectorySeparator(path));
         var template = One(o, "template") ?? "Business landing world";
         var root = SafePaths.NormalizeRoot(path);
         Directory.CreateDirectory(root);

@@ -58,9 +58,9 @@ public sealed class DataSourceClient
         if (!Uri.TryCreate(source.Endpoint, UriKind.Absolute, out Uri? baseUri)) { throw new InvalidDataException("Data endpoint must be an absolute URL."); }
         if(source.Kind==DataSourceKind.WordPressConnector){string slug=SafePaths.SanitizeFileName(source.WordPressQueryTemplate).ToLowerInvariant();baseUri=new Uri(baseUri,"/wp-json/valdetix-worldforge/v1/data/"+Uri.EscapeDataString(slug));}
         UriBuilder builder = new(baseUri);
-        Dictionary<string,string> query=ParseQuery(builder.Query);
-        query[source.PageParameter] = Math.Max(1, page).ToString(CultureInfo.InvariantCulture); query[source.PageSizeParameter] = Math.Clamp(source.PageSize, 1, 100).ToString(CultureInfo.InvariantCulture);
-        builder.Query = string.Join("&", query.Select(x=>Uri.EscapeDataString(x.Key)+"="+Uri.EscapeDataString(x.Value)));
+        Dictionary<string,List<string>> query=ParseQuery(builder.Query);
+        query[source.PageParameter] = [Math.Max(1, page).ToString(CultureInfo.InvariantCulture)]; query[source.PageSizeParameter] = [Math.Clamp(source.PageSize, 1, 100).ToString(CultureInfo.InvariantCulture)];
+        builder.Query = string.Join("&", query.SelectMany(x=>x.Value.Select(value=>Uri.EscapeDataString(x.Key)+"="+Uri.EscapeDataString(value))));
         return builder.Uri;
     }
 
@@ -77,6 +77,6 @@ public sealed class DataSourceClient
     }
     internal static void ValidatePublicUri(Uri uri) { if (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && (uri.IsLoopback || uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase))) { return; } throw new InvalidDataException("Runtime data endpoints must use HTTPS; HTTP is allowed only for local testing."); }
 
-    private static Dictionary<string,string> ParseQuery(string query)=>query.TrimStart('?').Split('&',StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Split('=',2)).ToDictionary(x=>Uri.UnescapeDataString(x[0]),x=>x.Length>1?Uri.UnescapeDataString(x[1]):"",StringComparer.OrdinalIgnoreCase);
+    private static Dictionary<string,List<string>> ParseQuery(string query)=>query.TrimStart('?').Split('&',StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Split('=',2)).GroupBy(x=>Uri.UnescapeDataString(x[0]),StringComparer.OrdinalIgnoreCase).ToDictionary(g=>g.Key,g=>g.Select(x=>x.Length>1?Uri.UnescapeDataString(x[1]):"").ToList(),StringComparer.OrdinalIgnoreCase);
     private static async Task<string> ReadBoundedAsync(string path, CancellationToken token) { FileInfo info = new(path); if (!info.Exists) { throw new FileNotFoundException("Data source file was not found.", path); } if (info.Length > MaxBytes) { throw new InvalidDataException("Data file exceeds the 8 MB preview limit."); } return await File.ReadAllTextAsync(path, token); }
 }

@@ -83,7 +83,7 @@ public sealed class ProjectStore
         Directory.CreateDirectory(Path.GetDirectoryName(zipPath)!);
         var temp = zipPath + ".tmp-" + Guid.NewGuid().ToString("N");
         if (File.Exists(temp)) File.Delete(temp);
-        await Task.Run(() =>
+        var writing = Task.Run(() =>
         {
             using (var zip = ZipFile.Open(temp, ZipArchiveMode.Create))
             {
@@ -98,6 +98,8 @@ public sealed class ProjectStore
                 }
             }
         }, cancellationToken);
+        try { await writing; }
+        catch { File.Delete(temp); throw; }
         File.Move(temp, zipPath, true);
     }
 

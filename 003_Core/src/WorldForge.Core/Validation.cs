@@ -380,7 +380,7 @@ public sealed class ProjectValidator
     Add("Error","DATA_PATH","Unsafe static JSON path: "+source.StaticJsonRelativePath,source.Id);
    if(source.Kind!=DataSourceKind.StaticJson)
    {
-    if(!Uri.TryCreate(source.Endpoint,UriKind.Absolute,out var uri) || (uri.Scheme!=Uri.UriSchemeHttps && !uri.IsLoopback))
+    if(!Uri.TryCreate(source.Endpoint,UriKind.Absolute,out var uri) || (uri.Scheme!=Uri.UriSchemeHttps && !(uri.Scheme==Uri.UriSchemeHttp && uri.IsLoopback)))
      Add("Error","DATA_ENDPOINT",source.Name+" requires an HTTPS endpoint (HTTP is allowed only for local testing).",source.Id);
    }
    if(!string.IsNullOrWhiteSpace(source.OfflineSnapshotRelativePath)&&!SafePaths.IsSafeRelative(source.OfflineSnapshotRelativePath))

@@ -92,7 +92,8 @@ public sealed class WebsiteExporter
         zipPath = Path.GetFullPath(zipPath);
         Directory.CreateDirectory(Path.GetDirectoryName(zipPath)!);
         var temp = zipPath + ".tmp-" + Guid.NewGuid().ToString("N");
-        await Task.Run(() => ZipFile.CreateFromDirectory(inputFolder, temp, CompressionLevel.Optimal, false), cancellationToken);
+        try { await Task.Run(() => ZipFile.CreateFromDirectory(inputFolder, temp, CompressionLevel.Optimal, false), cancellationToken); }
+        catch { File.Delete(temp); throw; }
         File.Move(temp, zipPath, true);
     }
 
